@@ -54,7 +54,7 @@ namespace Torvoza.Fgs.DAL
             DataTable tabShopTin = da.ExecuteQueryDataTable(strSql.ToString()).Copy();
             sql = "SELECT b.*, g.Goods_Name FROM ShopTinGoods b INNER JOIN Goods g ON g.Goods_No = b.Goods_No";
             DataTable tabShopTinGoods = da.ExecuteQueryDataTable(sql).Copy();
-            sql = "Select c.*, vgc.Color FROM ShopTinDetail c INNER JOIN ShopTinGoods b ON b.Goods_No = c.Goods_No INNER JOIN vGoodsColorID vgc ON vgc.Goods_No = b.Goods_No AND vgc.ColorID = c.ColorID";
+            sql = "Select c.*, vgc.Color FROM ShopTinDetail c INNER JOIN ShopTinGoods b ON b.ShopTinGoodsID = c.ShopTinGoodsID INNER JOIN vGoodsColor vgc ON vgc.Goods_No = b.Goods_No AND vgc.ColorID = c.ColorID";
             DataTable tabShopTinDetail = da.ExecuteQueryDataTable(sql).Copy();
 
             tabShopTin.TableName = "ShopTin";
