@@ -18,6 +18,30 @@ namespace Torvoza.Fgs.DAL.Example
             Print(bill.Tables["ShopTinGoods"], "ShopTinGoodsID", "Goods_No", "Goods_Name", "Quantity", "Pattern");
             Print(bill.Tables["ShopTinDetail"], "ShopTinGoodsID", "ColorID", "Color", "S1", "S2");
             Print(bill.Tables["ShopTinSSGoods"], "ShopTinSSGoodsID", "Goods_No", "Quantity");
+
+            Console.WriteLine("== Save：按调出单 T261202001 新增调入单 ==");
+            DataSet newBill = ShopLoadIn.SelectByID(string.Empty);
+            newBill.Tables["ShopTin"].Rows.Add(newBill.Tables["ShopTin"].NewRow());
+            DataRow head = newBill.Tables["ShopTin"].Rows[0];
+            head["TinShop"] = "S01";
+            head["ToutShop"] = "S02";
+            head["ShopToutID"] = "T261202001";
+            head["Tin_Date"] = DateTime.Today;
+            head["Operator"] = "U01";
+            head["Type"] = 2;
+            head["IsAgent"] = false;
+            newBill.Tables["ShopTinGoods"].Rows.Add(newBill.Tables["ShopTinGoods"].NewRow());
+            newBill.Tables["ShopTinGoods"].Rows[0]["ShopTinGoodsID"] = "1";
+            newBill.Tables["ShopTinGoods"].Rows[0]["Goods_No"] = "G002";
+            newBill.Tables["ShopTinDetail"].Rows.Add(newBill.Tables["ShopTinDetail"].NewRow());
+            newBill.Tables["ShopTinDetail"].Rows[0]["ShopTinGoodsID"] = "1";
+            newBill.Tables["ShopTinDetail"].Rows[0]["ColorID"] = "01";
+            newBill.Tables["ShopTinDetail"].Rows[0]["Long"] = "-";
+            newBill.Tables["ShopTinDetail"].Rows[0]["S2"] = 1;
+            newBill.Tables["ShopTinDetail"].Rows[0]["S3"] = 3;
+            string newId = ShopLoadIn.Save(newBill, false, string.Empty, "U01");
+            Console.WriteLine("新单号：" + newId);
+            Print(ShopLoadIn.SelectByID(newId).Tables["ShopTinGoods"], "ShopTinGoodsID", "Goods_No", "Quantity");
         }
 
         private static void Print(DataTable table, params string[] columns)
