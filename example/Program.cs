@@ -42,6 +42,15 @@ namespace Torvoza.Fgs.DAL.Example
             string newId = ShopLoadIn.Save(newBill, false, string.Empty, "U01");
             Console.WriteLine("新单号：" + newId);
             Print(ShopLoadIn.SelectByID(newId).Tables["ShopTinGoods"], "ShopTinGoodsID", "Goods_No", "Quantity");
+
+            Console.WriteLine("== Find：按单号查找新单 ==");
+            DataSet conditions = new DataSet();
+            conditions.Tables.Add().Columns.Add("ID");
+            conditions.Tables[0].Columns.Add("Data");
+            conditions.Tables[0].Rows.Add("ShopTinID", newId);
+            conditions.Tables[0].Rows.Add("__UserNo", "U01");
+            Console.WriteLine("条数：" + ShopLoadIn.FindCount(conditions));
+            Print(ShopLoadIn.Find(conditions).Tables["ShopTin"], "ShopTinID", "TinShopAbv", "Quantity", "OriginalQuantity", "ChangeQuantity");
         }
 
         private static void Print(DataTable table, params string[] columns)
