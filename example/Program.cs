@@ -51,6 +51,10 @@ namespace Torvoza.Fgs.DAL.Example
             conditions.Tables[0].Rows.Add("__UserNo", "U01");
             Console.WriteLine("条数：" + ShopLoadIn.FindCount(conditions));
             Print(ShopLoadIn.Find(conditions).Tables["ShopTin"], "ShopTinID", "TinShopAbv", "Quantity", "OriginalQuantity", "ChangeQuantity");
+
+            Console.WriteLine("== Post：登账新单 ==");
+            Console.WriteLine("更新行数：" + ShopLoadIn.Post(newId, "U01"));
+            Print(ShopLoadIn.SelectByID(newId).Tables["ShopTin"], "ShopTinID", "Posted", "PostUserName", "PostedDate");
         }
 
         private static void Print(DataTable table, params string[] columns)
