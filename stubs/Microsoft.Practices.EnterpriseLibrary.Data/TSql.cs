@@ -338,8 +338,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 sets.Append(i > 0 ? ", " : "").Append(Emit(items[i].GetRange(eq - 1, 1))).Append(" = __s.__v").Append(i);
                 exprs.Append(", ").Append(Emit(items[i].Skip(eq + 1).ToList())).Append(" AS __v").Append(i);
             }
-            return Run("UPDATE " + instance[0] + " AS __t SET " + sets + " FROM (SELECT " + instance[1] + ".rowid AS __rid" + exprs
-                + " FROM " + Emit(st.Skip(from + 1).ToList()) + ") AS __s WHERE __t.rowid = __s.__rid");
+            return Run("UPDATE " + instance[0] + " AS __t SET " + sets + " FROM (SELECT " + instance[1] + "._rowid_ AS __rid" + exprs
+                + " FROM " + Emit(st.Skip(from + 1).ToList()) + ") AS __s WHERE __t._rowid_ = __s.__rid");
         }
 
         /// <summary>DELETE alias FROM ...: the rows are found by rowid through the same FROM.</summary>
@@ -349,7 +349,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             if (!st[2].Is("FROM")) return Run("DELETE FROM " + Emit(st.Skip(1).ToList()));
             int where = IndexAtDepth0(st, 2, "WHERE");
             string[] instance = FindInstance(st.GetRange(3, (where < 0 ? st.Count : where) - 3), st[1].Text);
-            return Run("DELETE FROM " + instance[0] + " WHERE rowid IN (SELECT " + instance[1] + ".rowid FROM " + Emit(st.Skip(3).ToList()) + ")");
+            return Run("DELETE FROM " + instance[0] + " WHERE _rowid_ IN (SELECT " + instance[1] + "._rowid_ FROM " + Emit(st.Skip(3).ToList()) + ")");
         }
 
         /// <summary>The table and the alias in a FROM clause that an UPDATE or DELETE names by alias or by table.</summary>
@@ -380,7 +380,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             else
             {
                 Run("ALTER TABLE " + table + " ADD COLUMN " + column + " INT");
-                Run("UPDATE " + table + " SET " + column + " = (SELECT COUNT(*) FROM " + table + " x WHERE x.rowid <= " + table + ".rowid)");
+                Run("UPDATE " + table + " AS o SET " + column + " = (SELECT COUNT(*) FROM " + table + " x WHERE x._rowid_ <= o._rowid_)");
             }
             return -1;
         }
