@@ -1,6 +1,9 @@
 using System;
 using System.Data;
 using System.IO;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using Torvoza.Core;
+using Torvoza.Report.Server;
 
 namespace Torvoza.Fgs.DAL.Example
 {
@@ -55,6 +58,13 @@ namespace Torvoza.Fgs.DAL.Example
             Console.WriteLine("== Post：登账新单 ==");
             Console.WriteLine("更新行数：" + ShopLoadIn.Post(newId, "U01"));
             Print(ShopLoadIn.SelectByID(newId).Tables["ShopTin"], "ShopTinID", "Posted", "PostUserName", "PostedDate");
+
+            Console.WriteLine("== ShopLoadInFind：调入单报表（用户 U01）==");
+            ShopLoadInFind report = new ShopLoadInFind { QueryCondition = conditions.Tables[0].Clone(), ID = "Example", UserNo = "U01" };
+            Console.WriteLine("行数：" + report.Query().Tables[0].Rows[0]["RowCount"]);
+            Database db = DatabaseService.NewDatabase();
+            Print(db.ExecuteDataSet(db.GetSqlStringCommand("SELECT * FROM " + ReportHelper.GetTempDatabaseTable("Example") + " ORDER BY RowNumber")).Tables[0],
+                "RowNumber", "单号", "调入渠道简称", "数量", "吊牌额", "业务状态#差异数");
         }
 
         private static void Print(DataTable table, params string[] columns)

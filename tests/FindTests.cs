@@ -17,14 +17,6 @@ namespace Torvoza.Fgs.DAL.Tests
             return ds;
         }
 
-        private void AddBill(string id, string tinShop, string date, int isAgent, string goodsNo, int original, int received)
-        {
-            Sql(string.Format("INSERT INTO ShopTin (ShopTinID, TinShop, ToutShop, Tin_Date, Type, IsAgent, Posted) VALUES ('{0}', '{1}', 'S02', '{2} 00:00:00.000', 2, {3}, 0);"
-                + "INSERT INTO ShopTinGoods (ShopTinGoodsID, ShopTinID, Goods_No, Quantity) VALUES ('{0}0001', '{0}', '{4}', {5});"
-                + "INSERT INTO ShopTinSSGoods (ShopTinSSGoodsID, ShopTinID, Goods_No, Quantity) VALUES ('{0}0001', '{0}', '{4}', {6});",
-                id, tinShop, date, isAgent, goodsNo, original, received));
-        }
-
         private static string[] Ids(DataSet ds) => ds.Tables["ShopTin"].Rows.Cast<DataRow>().Select(r => (string)r["ShopTinID"]).ToArray();
 
         [Fact]
