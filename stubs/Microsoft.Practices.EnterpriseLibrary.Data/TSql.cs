@@ -396,6 +396,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             for (int i = 0; i < ts.Count; i++)
             {
                 Tok t = ts[i];
+                if (sb.Length > 0 && !t.Is(".") && !t.Is(",") && !ts[i - 1].Is(".")) sb.Append(' ');
                 bool call = i + 1 < ts.Count && ts[i + 1].Is("(");
                 string text = t.Text;
                 if (t.Kind == K.Name || (t.Kind == K.Word && t.Text.StartsWith("#"))) text = Quote(t.Text);
@@ -420,7 +421,6 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                             break;
                     }
                 }
-                if (sb.Length > 0 && !t.Is(".") && !t.Is(",") && !(i > 0 && ts[i - 1].Is("."))) sb.Append(' ');
                 sb.Append(text);
             }
             return sb.ToString();
