@@ -349,13 +349,13 @@ namespace Torvoza.Fgs.DAL
                     // committed data. A taskid of 0 or less means no task was queued and nothing
                     // is pushed.
                     myTrans.Commit();
+                    // myTrans is cleared after commit so the catch block never rolls back a
+                    // committed transaction.
+                    myTrans = null;
                     if(taskid > 0)
                     {
                         CentralAPI.ExecuteTask(taskid);
                     }
-                    // myTrans is cleared after commit so the catch block never rolls back a
-                    // committed transaction.
-                    myTrans = null;
                 }
                 catch (Exception ee)
                 {
@@ -611,6 +611,10 @@ namespace Torvoza.Fgs.DAL
                             sb.AppendFormat("       INNER JOIN {0} b ON a.ShopTinSSGoodsID = b.OldShopTinSSGoodsID \n", sTempTableColumnInfo);
 
                             sb.AppendLine("");
+                            sb.AppendLine("DELETE  c");
+                            sb.AppendLine("FROM    ShopTinSSDetail c");
+                            sb.AppendLine("        INNER JOIN ShopTinSSGoods b ON b.ShopTinSSGoodsID = c.ShopTinSSGoodsID");
+                            sb.AppendLine("WHERE   b.ShopTinID = @ShopTinID");
                             sb.AppendLine("DELETE FROM ShopTinSSGoods WHERE ShopTinID = @ShopTinID");
                             #endregion
                             #region 更新店铺调入单货品及明细表里尺码数据
@@ -624,12 +628,6 @@ namespace Torvoza.Fgs.DAL
                             sb.AppendLine("                Quantity, UnitPrice, BalancePrice, CostPrice,");
                             sb.AppendLine("                CompanyCostPrice, NotTaxPrice, TaxRate, Discount,OutPrice,LoadOutDiscount, Explain");
                             sb.AppendLine("        FROM    " + sTempTableShopTinSSGoods);
-
-                            sb.AppendLine("");
-                            sb.AppendLine("DELETE  c");
-                            sb.AppendLine("FROM    ShopTinSSDetail c");
-                            sb.AppendLine("        INNER JOIN ShopTinSSGoods b ON b.ShopTinSSGoodsID = c.ShopTinSSGoodsID");
-                            sb.AppendLine("WHERE   b.ShopTinID = @ShopTinID");
 
                             sb.AppendLine("");
                             sb.AppendLine("INSERT INTO ShopTinSSDetail ( ShopTinSSGoodsID , ColorID , Long ");
@@ -1676,9 +1674,8 @@ namespace Torvoza.Fgs.DAL
             sb.AppendLine("WHERE a.ShopTinID = @ShopTinID");
 
             sb.AppendLine("SELECT b.*, g.Goods_Name, g.UnitPrice AS DpPrice, g.Pattern, g.Item, vdp.DpPriceByBatch, vdp.DpPriceByRetail, g.Size_Class  ");
-            // On goods lines the amount is bill unit price times quantity. On size lines it is the
-            // goods' list price times quantity.
-            sb.AppendLine("      ,ISNULL(b.UnitPrice,0) * ISNULL(b.Quantity,0) AS DpAmount ");
+            // On goods lines, as on size lines, the amount is the goods' list price times quantity.
+            sb.AppendLine("      ,ISNULL(g.UnitPrice,0) * ISNULL(b.Quantity,0) AS DpAmount ");
             sb.AppendLine("FROM ShopTinGoods b");
             sb.AppendLine("     INNER JOIN ShopTin a ON a.ShopTinID = b.ShopTinID");
             sb.AppendLine("     INNER JOIN Goods g ON g.Goods_No = b.Goods_No");
