@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Text;
 using Microsoft.Practices.EnterpriseLibrary.Data;
+using Torvoza.Common.Dal;
 using Torvoza.Core;
 
 namespace Torvoza.Report.Server
@@ -75,10 +76,7 @@ namespace Torvoza.Report.Server
                 object value = GetDataByID(id);
                 if (dbTypes[i] == DbType.Boolean) value = ConvertService.ConvertToBool(value);
                 if (dbTypes[i] == DbType.DateTime)
-                {
-                    DateTime date = ConvertService.ConvertToDateTime(value);
-                    value = id.EndsWith("End", StringComparison.OrdinalIgnoreCase) ? date.Date.AddDays(1).AddMilliseconds(-3) : date;
-                }
+                    value = id.EndsWith("End", StringComparison.OrdinalIgnoreCase) ? Commons.AppendDateMaxMillisecond(value) : ConvertService.ConvertToDateTime(value);
                 Database.AddInParameter(cmd, id, dbTypes[i], value);
             }
         }
