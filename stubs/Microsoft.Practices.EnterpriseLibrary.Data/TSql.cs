@@ -1,5 +1,5 @@
 // Part of the SQL Server stand-in: runs a T-SQL batch on SQLite, turning each statement into SQLite's.
-// It covers the forms that this library's SQL uses (shared/TSQL.md), not T-SQL as a whole.
+// It covers the forms that this library's SQL uses, not T-SQL as a whole.
 using System;
 using System.Collections.Generic;
 using System.Data;
