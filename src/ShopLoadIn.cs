@@ -388,7 +388,7 @@ namespace Torvoza.Fgs.DAL
             // value. Nothing depends on whether a row was added, changed or deleted in the
             // caller's DataSet.
             dsShopTin.AcceptChanges();
-            string shopFTin = ConvertService.ConvertToString( dsShopTin.Tables["ShopTin"].Rows[0]["ShopToutID"]).Trim();
+            string shopToutID = ConvertService.ConvertToString( dsShopTin.Tables["ShopTin"].Rows[0]["ShopToutID"]).Trim();
             string tinShop = ConvertService.ConvertToString(dsShopTin.Tables["ShopTin"].Rows[0]["TinShop"]).Trim();
             // The digits kept after the bill number in a line ID are the configured width minus
             // 10. For example, a configured width of 14 leaves 4 digits, which allows up to 9999
@@ -443,7 +443,7 @@ namespace Torvoza.Fgs.DAL
                 #region 处理数据的临时表
 
                 string sTempTable = Generic.GetTempTableName();
-                string sTempTableColumnInfo = Generic.GetTempTableName();
+                string sTempTableSSGoodsIDMap = Generic.GetTempTableName();
                 string sColumnAmt = "0";
 
                 // fields and sColumnAmt share one loop, so the size list and the sum always cover
@@ -493,11 +493,11 @@ namespace Torvoza.Fgs.DAL
                         // Only a new bill is checked. A transfer-out bill that another transfer-in
                         // already references is refused, so one transfer-out cannot be received
                         // twice.
-                        if (!string.IsNullOrEmpty(shopFTin))
+                        if (!string.IsNullOrEmpty(shopToutID))
                         {
-                            if (Generic.CheckBillReferenceCount(myDb, myConn, myTrans, "ShopTin", "ShopToutID", shopFTin) > 0)
+                            if (Generic.CheckBillReferenceCount(myDb, myConn, myTrans, "ShopTin", "ShopToutID", shopToutID) > 0)
                             {
-                                throw new Exception(string.Format("店铺调出单[{0}]已经调入,请检查!", shopFTin));
+                                throw new Exception(string.Format("店铺调出单[{0}]已经调入,请检查!", shopToutID));
                             }
                         }
                         #endregion
@@ -597,18 +597,18 @@ namespace Torvoza.Fgs.DAL
                             #region 更新店铺调入单货品及明细尺码暂存表里货品尺码新编号
                             sb.AppendLine("SELECT  ShopTinSSGoodsID AS OldShopTinSSGoodsID ,");
                             sb.AppendFormat("        @ShopTinID + RIGHT('0000000000'+ CAST(ROW_NUMBER() OVER ( ORDER BY CAST(RIGHT(ShopTinSSGoodsID,{0}) AS INT) ) AS VARCHAR(10)) , {0}) AS NewShopTinSSGoodsID \n", goodsIDNumericalWidth);
-                            sb.AppendLine("INTO    " + sTempTableColumnInfo);
+                            sb.AppendLine("INTO    " + sTempTableSSGoodsIDMap);
                             sb.AppendLine("FROM    " + sTempTableShopTinSSGoods);
                             //更新货品ID
                             sb.AppendLine("UPDATE a");
                             sb.AppendLine("SET ShopTinSSGoodsID = b.NewShopTinSSGoodsID ");
                             sb.AppendFormat("FROM {0} a \n", sTempTableShopTinSSGoods);
-                            sb.AppendFormat("       INNER JOIN {0} b ON a.ShopTinSSGoodsID = b.OldShopTinSSGoodsID \n", sTempTableColumnInfo);
+                            sb.AppendFormat("       INNER JOIN {0} b ON a.ShopTinSSGoodsID = b.OldShopTinSSGoodsID \n", sTempTableSSGoodsIDMap);
                             //更新货品明细ID
                             sb.AppendLine("UPDATE a");
                             sb.AppendLine("SET ShopTinSSGoodsID = b.NewShopTinSSGoodsID");
                             sb.AppendFormat("FROM {0} a \n", sTempTableShopTinSSDetail);
-                            sb.AppendFormat("       INNER JOIN {0} b ON a.ShopTinSSGoodsID = b.OldShopTinSSGoodsID \n", sTempTableColumnInfo);
+                            sb.AppendFormat("       INNER JOIN {0} b ON a.ShopTinSSGoodsID = b.OldShopTinSSGoodsID \n", sTempTableSSGoodsIDMap);
 
                             sb.AppendLine("");
                             sb.AppendLine("DELETE  c");
@@ -721,18 +721,18 @@ namespace Torvoza.Fgs.DAL
                             #region 更新店铺调入单货品及明细尺码暂存表里货品尺码新编号
                             sb.AppendLine("SELECT  ShopTinSSGoodsID AS OldShopTinSSGoodsID ,");
                             sb.AppendFormat("        @ShopTinID + RIGHT('0000000000'+ CAST(ROW_NUMBER() OVER ( ORDER BY CAST(RIGHT(ShopTinSSGoodsID,{0}) AS INT) ) AS VARCHAR(10)) , {0}) AS NewShopTinSSGoodsID \n", goodsIDNumericalWidth);
-                            sb.AppendLine("INTO    " + sTempTableColumnInfo);
+                            sb.AppendLine("INTO    " + sTempTableSSGoodsIDMap);
                             sb.AppendLine("FROM    " + sTempTableShopTinSSGoods);
                             //更新货品ID
                             sb.AppendLine("UPDATE a");
                             sb.AppendLine("SET ShopTinSSGoodsID = b.NewShopTinSSGoodsID ");
                             sb.AppendFormat("FROM {0} a \n", sTempTableShopTinSSGoods);
-                            sb.AppendFormat("       INNER JOIN {0} b ON a.ShopTinSSGoodsID = b.OldShopTinSSGoodsID \n", sTempTableColumnInfo);
+                            sb.AppendFormat("       INNER JOIN {0} b ON a.ShopTinSSGoodsID = b.OldShopTinSSGoodsID \n", sTempTableSSGoodsIDMap);
                             //更新货品明细ID
                             sb.AppendLine("UPDATE a");
                             sb.AppendLine("SET ShopTinSSGoodsID = b.NewShopTinSSGoodsID");
                             sb.AppendFormat("FROM {0} a \n", sTempTableShopTinSSDetail);
-                            sb.AppendFormat("       INNER JOIN {0} b ON a.ShopTinSSGoodsID = b.OldShopTinSSGoodsID \n", sTempTableColumnInfo);
+                            sb.AppendFormat("       INNER JOIN {0} b ON a.ShopTinSSGoodsID = b.OldShopTinSSGoodsID \n", sTempTableSSGoodsIDMap);
 
                             sb.AppendLine("");
                             sb.AppendLine("DELETE FROM ShopTinSSGoods WHERE ShopTinID = @ShopTinID");
@@ -1780,12 +1780,12 @@ namespace Torvoza.Fgs.DAL
                     sb.AppendFormat(", ISNULL(C.S{0},0) As S{0}",
                         i.ToString());
                 }
-                string tempData = sb.ToString();
+                string sizeColumns = sb.ToString();
                 //货主表临时表
                 string shopTinGoodsTable = DatabaseService.NewTempTableName();
                 string shopTinGoodsTemp = DatabaseService.NewTempTableName();
                 sb.Length = 0;
-                sb.AppendLine("SELECT B.*, C.ColorID, C.Long" + tempData);
+                sb.AppendLine("SELECT B.*, C.ColorID, C.Long" + sizeColumns);
                 sb.AppendLine("INTO " + shopTinGoodsTemp);
                 sb.AppendLine("FROM ShopTinGoods B");
                 sb.AppendLine("     INNER JOIN ShopTinDetail C ON B.ShopTinGoodsID = C.ShopTinGoodsID");
@@ -1824,7 +1824,7 @@ namespace Torvoza.Fgs.DAL
                 //明细临时表
                 string shopTinSSDetailTable = DatabaseService.NewTempTableName();
                 sb.Length = 0;
-                sb.AppendLine("SELECT B.*, C.ColorID, C.Long" + tempData);
+                sb.AppendLine("SELECT B.*, C.ColorID, C.Long" + sizeColumns);
                 sb.AppendLine("INTO " + shopTinSSDetailTable);
                 sb.AppendLine("FROM ShopTinSSGoods B");
                 sb.AppendLine("     INNER JOIN ShopTinSSDetail C ON B.ShopTinSSGoodsID = C.ShopTinSSGoodsID");
@@ -1840,9 +1840,9 @@ namespace Torvoza.Fgs.DAL
                 Generic.GetColDataFromSize(myDb,myConn,shopTinSSDetailTable,shopTinSSGoodsTable);
 
                 //处理暂存表，将数据中不存在的货品尺码去掉
-                string shopTInSSGoodsResult = DatabaseService.NewTempTableName();
+                string shopTinSSGoodsResult = DatabaseService.NewTempTableName();
                 sb.Length = 0;
-                sb.AppendLine("SELECT A.* INTO [" + shopTInSSGoodsResult + "] FROM [" + shopTinSSGoodsTable + "] A");
+                sb.AppendLine("SELECT A.* INTO [" + shopTinSSGoodsResult + "] FROM [" + shopTinSSGoodsTable + "] A");
                 sb.AppendLine("LEFT JOIN Goods G ON G.Goods_no = A.Goods_No");
                 sb.AppendLine("LEFT JOIN DictSize B ON B.Size_Class = G.Size_class AND A.Size = B.Size");
                 sb.AppendLine("ORDER BY A.ShopTinSSGoodsID, A.Goods_No, A.ColorID, A.Long, B.DisplayIndex");
@@ -1850,7 +1850,7 @@ namespace Torvoza.Fgs.DAL
                 cmd.Connection = myConn;
                 cmd.ExecuteNonQuery();
 
-                shopTinSSGoodsTable = shopTInSSGoodsResult;
+                shopTinSSGoodsTable = shopTinSSGoodsResult;
 
                 #endregion
 
