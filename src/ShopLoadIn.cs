@@ -1562,7 +1562,6 @@ namespace Torvoza.Fgs.DAL
 
         protected static bool CheckCustomerDiferenceMathod(Database db, DbConnection conn, DbTransaction trans, string shopTinId)
         {
-            bool bIs = false;
             StringBuilder sb = new StringBuilder();
             sb.Length = 0;
             sb.AppendLine(" SELECT COUNT(1) ");
@@ -1578,8 +1577,7 @@ namespace Torvoza.Fgs.DAL
             db.AddInParameter(cmd, "ShopTinID", DbType.AnsiString, shopTinId);
             cmd.Connection = conn;
             cmd.Transaction = trans;
-            bIs = DataConvert.ToInt(cmd.ExecuteScalar()) > 0;
-            return bIs;
+            return DataConvert.ToInt(cmd.ExecuteScalar()) > 0;
         }
         #endregion
 
