@@ -839,7 +839,6 @@ namespace Torvoza.Fgs.DAL
         /// <returns>返回查询结果集</returns>
         public static DataSet FindByPageIndex(DataSet dsFindCondition, int pageIndex, int pageSize)
         {
-            StringBuilder sb = new StringBuilder();
             Database myDb = DatabaseService.NewDatabase();
 
             DbCommand comm = null;
