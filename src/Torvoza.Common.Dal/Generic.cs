@@ -165,10 +165,13 @@ namespace Torvoza.Common.Dal
             DbCommand cmd = db.GetSqlStringCommand("SELECT * FROM [" + sourceTable + "] WHERE 1 = 0");
             cmd.Connection = conn;
             StringBuilder fields = new StringBuilder();
+            int sizeCount = 0;
             foreach (DataColumn column in db.ExecuteDataSet(cmd).Tables[0].Columns)
-                if (!Regex.IsMatch(column.ColumnName, @"^S\d+$", RegexOptions.IgnoreCase))
+                if (Regex.IsMatch(column.ColumnName, @"^S\d+$", RegexOptions.IgnoreCase))
+                    sizeCount++;
+                else
                     fields.AppendFormat("A.[{0}], ", column.ColumnName);
-            string quantity = GetSizeQuantitySql("A", GetMaxSizeCount());
+            string quantity = GetSizeQuantitySql("A", sizeCount);
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("SELECT " + fields + "GS.Size, " + quantity + " AS Quantity");
             sb.AppendLine("INTO [" + targetTable + "]");
