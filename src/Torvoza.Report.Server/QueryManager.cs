@@ -15,8 +15,7 @@ namespace Torvoza.Report.Server
     public class QueryManager
     {
         private readonly DataTable condition;
-        private readonly List<string[]> sqlConditions = new List<string[]>();
-        private readonly List<DbType> dbTypes = new List<DbType>();
+        private readonly List<(string ID, string Field, DbType DbType)> sqlConditions = new List<(string ID, string Field, DbType DbType)>();
 
         public QueryManager(DataTable condition)
         {
@@ -43,8 +42,7 @@ namespace Torvoza.Report.Server
         public void AddSQLCondition(string id, string field, DbType dbType)
         {
             if (string.IsNullOrWhiteSpace(GetDataByID(id))) return;
-            sqlConditions.Add(new[] { id, field });
-            dbTypes.Add(dbType);
+            sqlConditions.Add((id, field, dbType));
         }
 
         /// <summary>
@@ -53,13 +51,13 @@ namespace Torvoza.Report.Server
         public string GetConditionSQL()
         {
             StringBuilder sb = new StringBuilder();
-            foreach (string[] item in sqlConditions)
+            foreach ((string id, string field, DbType _) in sqlConditions)
             {
                 string op = "=";
-                if (item[0].EndsWith("Begin", StringComparison.OrdinalIgnoreCase)) op = ">=";
-                else if (item[0].EndsWith("End", StringComparison.OrdinalIgnoreCase)) op = "<=";
-                else if (GetDataByID(item[0]).Contains("%")) op = "LIKE";
-                sb.AppendFormat(" AND {0} {1} @{2}", item[1], op, item[0]);
+                if (id.EndsWith("Begin", StringComparison.OrdinalIgnoreCase)) op = ">=";
+                else if (id.EndsWith("End", StringComparison.OrdinalIgnoreCase)) op = "<=";
+                else if (GetDataByID(id).Contains("%")) op = "LIKE";
+                sb.AppendFormat(" AND {0} {1} @{2}", field, op, id);
                 sb.AppendLine();
             }
             return sb.ToString();
@@ -70,14 +68,13 @@ namespace Torvoza.Report.Server
         /// </summary>
         public void AddParameters(DbCommand cmd)
         {
-            for (int i = 0; i < sqlConditions.Count; i++)
+            foreach ((string id, string _, DbType dbType) in sqlConditions)
             {
-                string id = sqlConditions[i][0];
                 object value = GetDataByID(id);
-                if (dbTypes[i] == DbType.Boolean) value = ConvertService.ConvertToBool(value);
-                if (dbTypes[i] == DbType.DateTime)
+                if (dbType == DbType.Boolean) value = ConvertService.ConvertToBool(value);
+                if (dbType == DbType.DateTime)
                     value = id.EndsWith("End", StringComparison.OrdinalIgnoreCase) ? Commons.AppendDateMaxMillisecond(value) : ConvertService.ConvertToDateTime(value);
-                Database.AddInParameter(cmd, id, dbTypes[i], value);
+                Database.AddInParameter(cmd, id, dbType, value);
             }
         }
     }
