@@ -12,13 +12,13 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 {
     internal sealed class TSql
     {
-        private enum K { Word, Name, Str, Num, Param, Op }
+        private enum TokenKind { Word, Name, Str, Num, Param, Op }
 
-        private sealed class Tok
+        private sealed class Token
         {
-            public K Kind;
+            public TokenKind Kind;
             public string Text;
-            public bool Is(string s) => (Kind == K.Word || Kind == K.Op) && string.Equals(Text, s, StringComparison.OrdinalIgnoreCase);
+            public bool Is(string s) => (Kind == TokenKind.Word || Kind == TokenKind.Op) && string.Equals(Text, s, StringComparison.OrdinalIgnoreCase);
         }
 
         private const string DateFormat = "yyyy-MM-dd HH:mm:ss.fff";
@@ -54,7 +54,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         public DataSet Execute(string text, out int affected)
         {
             affected = -1;
-            foreach (List<Tok> st in Split(Tokenize(text)))
+            foreach (List<Token> st in Split(Tokenize(text)))
             {
                 int n = Statement(st);
                 if (n >= 0) affected = Math.Max(affected, 0) + n;
@@ -64,9 +64,9 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         #region tokens and statements
 
-        private static List<Tok> Tokenize(string s)
+        private static List<Token> Tokenize(string s)
         {
-            List<Tok> list = new List<Tok>();
+            List<Token> list = new List<Token>();
             int i = 0;
             while (i < s.Length)
             {
@@ -82,7 +82,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                     i++;
                     while (i < s.Length && (s[i] != '\'' || (i + 1 < s.Length && s[i + 1] == '\''))) i += s[i] == '\'' ? 2 : 1;
                     i++;
-                    list.Add(new Tok { Kind = K.Str, Text = s.Substring(start, i - start) });
+                    list.Add(new Token { Kind = TokenKind.Str, Text = s.Substring(start, i - start) });
                 }
                 else if (c == '[' || c == '"')
                 {
@@ -95,29 +95,29 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                         i += s[i] == close ? 2 : 1;
                     }
                     i++;
-                    list.Add(new Tok { Kind = K.Name, Text = sb.ToString() });
+                    list.Add(new Token { Kind = TokenKind.Name, Text = sb.ToString() });
                 }
                 else if (c == '@')
                 {
                     while (i < s.Length && (s[i] == '@' || IsWordChar(s[i]))) i++;
-                    list.Add(new Tok { Kind = K.Param, Text = s.Substring(start, i - start).TrimStart('@') });
+                    list.Add(new Token { Kind = TokenKind.Param, Text = s.Substring(start, i - start).TrimStart('@') });
                 }
                 else if (char.IsDigit(c) || (c == '.' && char.IsDigit(next)))
                 {
                     while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
-                    list.Add(new Tok { Kind = K.Num, Text = s.Substring(start, i - start) });
+                    list.Add(new Token { Kind = TokenKind.Num, Text = s.Substring(start, i - start) });
                 }
                 else if (IsWordChar(c))
                 {
                     while (i < s.Length && IsWordChar(s[i])) i++;
-                    list.Add(new Tok { Kind = K.Word, Text = s.Substring(start, i - start) });
+                    list.Add(new Token { Kind = TokenKind.Word, Text = s.Substring(start, i - start) });
                 }
                 else
                 {
                     string two = s.Substring(i, Math.Min(2, s.Length - i));
                     string op = two == "<=" || two == ">=" || two == "<>" || two == "!=" || two == "||" ? two : c.ToString();
                     i += op.Length;
-                    list.Add(new Tok { Kind = K.Op, Text = op });
+                    list.Add(new Token { Kind = TokenKind.Op, Text = op });
                 }
             }
             return list;
@@ -126,24 +126,24 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         private static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '#' || c == '$';
 
         /// <summary>Splits a batch into statements: at ';' or where a statement keyword starts at depth 0.</summary>
-        private static List<List<Tok>> Split(List<Tok> tokens)
+        private static List<List<Token>> Split(List<Token> tokens)
         {
-            List<List<Tok>> list = new List<List<Tok>>();
-            List<Tok> cur = new List<Tok>();
+            List<List<Token>> list = new List<List<Token>>();
+            List<Token> cur = new List<Token>();
             int depth = 0;
             for (int i = 0; i < tokens.Count; i++)
             {
-                Tok t = tokens[i];
+                Token t = tokens[i];
                 if (depth == 0 && t.Is(";"))
                 {
                     if (cur.Count > 0) list.Add(cur);
-                    cur = new List<Tok>();
+                    cur = new List<Token>();
                     continue;
                 }
                 if (depth == 0 && cur.Count > 0 && StartsStatement(cur, t, i + 1 < tokens.Count ? tokens[i + 1] : null))
                 {
                     list.Add(cur);
-                    cur = new List<Tok>();
+                    cur = new List<Token>();
                 }
                 cur.Add(t);
                 if (t.Is("(")) depth++;
@@ -153,9 +153,9 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             return list;
         }
 
-        private static bool StartsStatement(List<Tok> cur, Tok t, Tok next)
+        private static bool StartsStatement(List<Token> cur, Token t, Token next)
         {
-            if (t.Kind != K.Word) return false;
+            if (t.Kind != TokenKind.Word) return false;
             switch (t.Text.ToUpperInvariant())
             {
                 case "UPDATE":
@@ -169,9 +169,9 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 case "DROP":
                     return next != null && next.Is("TABLE");
                 case "SET":
-                    return next != null && next.Kind == K.Param;
+                    return next != null && next.Kind == TokenKind.Param;
                 case "SELECT":
-                    Tok prev = cur[cur.Count - 1];
+                    Token prev = cur[cur.Count - 1];
                     if (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT") || prev.Is("AS")) return false;
                     if (cur[0].Is("INSERT") || cur[0].Is("WITH"))
                         return IndexAtDepth0(cur, 0, "SELECT") >= 0 || IndexAtDepth0(cur, 0, "VALUES") >= 0;
@@ -180,19 +180,19 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             return false;
         }
 
-        private static int IndexAtDepth0(List<Tok> st, int from, params string[] words)
+        private static int IndexAtDepth0(List<Token> st, int from, params string[] words)
         {
             int depth = 0;
             for (int i = 0; i < st.Count; i++)
             {
                 if (st[i].Is("(")) depth++;
                 else if (st[i].Is(")")) depth--;
-                else if (i >= from && depth == 0 && st[i].Kind == K.Word && words.Any(w => st[i].Is(w))) return i;
+                else if (i >= from && depth == 0 && st[i].Kind == TokenKind.Word && words.Any(w => st[i].Is(w))) return i;
             }
             return -1;
         }
 
-        private static int Close(List<Tok> st, int open)
+        private static int Close(List<Token> st, int open)
         {
             int depth = 0;
             for (int i = open; i < st.Count; i++)
@@ -203,15 +203,15 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             return st.Count - 1;
         }
 
-        private static List<List<Tok>> SplitCommas(List<Tok> st)
+        private static List<List<Token>> SplitCommas(List<Token> st)
         {
-            List<List<Tok>> items = new List<List<Tok>> { new List<Tok>() };
+            List<List<Token>> items = new List<List<Token>> { new List<Token>() };
             int depth = 0;
-            foreach (Tok t in st)
+            foreach (Token t in st)
             {
                 if (t.Is("(")) depth++;
                 if (t.Is(")")) depth--;
-                if (depth == 0 && t.Is(",")) items.Add(new List<Tok>());
+                if (depth == 0 && t.Is(",")) items.Add(new List<Token>());
                 else items[items.Count - 1].Add(t);
             }
             return items;
@@ -221,12 +221,12 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         #region statements
 
-        private int Statement(List<Tok> st)
+        private int Statement(List<Token> st)
         {
             switch (st[0].Text.ToUpperInvariant())
             {
                 case "DECLARE":
-                    foreach (Tok t in st.Where(t => t.Kind == K.Param))
+                    foreach (Token t in st.Where(t => t.Kind == TokenKind.Param))
                         if (!values.ContainsKey(t.Text)) values[t.Text] = DBNull.Value;
                     return -1;
                 case "SET":
@@ -240,7 +240,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 case "DELETE":
                     return Delete(st);
                 case "INSERT":
-                    if (!st[1].Is("INTO")) st.Insert(1, new Tok { Kind = K.Word, Text = "INTO" });
+                    if (!st[1].Is("INTO")) st.Insert(1, new Token { Kind = TokenKind.Word, Text = "INTO" });
                     return Run(Emit(st));
                 case "ALTER":
                     return Alter(st);
@@ -255,7 +255,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             }
         }
 
-        private int CreateTable(Tok name, string sql)
+        private int CreateTable(Token name, string sql)
         {
             bool local = name.Text.StartsWith("#") && !name.Text.StartsWith("##");
             int n = Run(local ? sql.Replace("CREATE TABLE", "CREATE TEMP TABLE") : sql);
@@ -264,10 +264,10 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         }
 
         /// <summary>SELECT, also with INTO (the rows are read here and written to a new table) and IDENTITY.</summary>
-        private int Select(List<Tok> st)
+        private int Select(List<Token> st)
         {
             int into = IndexAtDepth0(st, 0, "INTO");
-            Tok target = null;
+            Token target = null;
             if (into >= 0)
             {
                 target = st[into + 1];
@@ -283,10 +283,10 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 identity = st[close + 1].Is("AS") ? st[close + 2].Text : st[close + 1].Text;
                 types[identity] = "INT";
                 st.RemoveRange(id, close - id + 1);
-                st.Insert(id, new Tok { Kind = K.Word, Text = "NULL" });
+                st.Insert(id, new Token { Kind = TokenKind.Word, Text = "NULL" });
             }
             int from = IndexAtDepth0(st, sel, "FROM");
-            foreach (List<Tok> item in SplitCommas(st.GetRange(sel + 1, (from < 0 ? st.Count : from) - sel - 1)))
+            foreach (List<Token> item in SplitCommas(st.GetRange(sel + 1, (from < 0 ? st.Count : from) - sel - 1)))
             {
                 if (item.Count < 4 || !item[0].Is("CAST") || !item[1].Is("(")) continue;
                 int close = Close(item, 1);
@@ -321,17 +321,17 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         }
 
         /// <summary>UPDATE alias SET ... FROM ...: the values are worked out in a subquery over the same FROM, matched by rowid.</summary>
-        private int Update(List<Tok> st)
+        private int Update(List<Token> st)
         {
             int set = IndexAtDepth0(st, 0, "SET");
             int from = IndexAtDepth0(st, set, "FROM");
             if (from < 0) return Run(Emit(st));
             int where = IndexAtDepth0(st, from, "WHERE");
-            List<Tok> fromPart = st.GetRange(from + 1, (where < 0 ? st.Count : where) - from - 1);
+            List<Token> fromPart = st.GetRange(from + 1, (where < 0 ? st.Count : where) - from - 1);
             string[] instance = FindInstance(fromPart, st[1].Text);
             StringBuilder sets = new StringBuilder();
             StringBuilder exprs = new StringBuilder();
-            List<List<Tok>> items = SplitCommas(st.GetRange(set + 1, from - set - 1));
+            List<List<Token>> items = SplitCommas(st.GetRange(set + 1, from - set - 1));
             for (int i = 0; i < items.Count; i++)
             {
                 int eq = items[i].FindIndex(t => t.Is("="));
@@ -343,7 +343,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         }
 
         /// <summary>DELETE alias FROM ...: the rows are found by rowid through the same FROM.</summary>
-        private int Delete(List<Tok> st)
+        private int Delete(List<Token> st)
         {
             if (st[1].Is("FROM")) return Run(Emit(st));
             if (!st[2].Is("FROM")) return Run("DELETE FROM " + Emit(st.Skip(1).ToList()));
@@ -353,7 +353,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         }
 
         /// <summary>The table and the alias in a FROM clause that an UPDATE or DELETE names by alias or by table.</summary>
-        private string[] FindInstance(List<Tok> from, string target)
+        private string[] FindInstance(List<Token> from, string target)
         {
             int depth = 0;
             for (int i = 0; i < from.Count; i++)
@@ -361,9 +361,9 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 if (from[i].Is("(")) depth++;
                 if (from[i].Is(")")) depth--;
                 if (depth != 0 || (i > 0 && !from[i - 1].Is("JOIN") && !from[i - 1].Is(","))) continue;
-                if (from[i].Kind != K.Word && from[i].Kind != K.Name) continue;
+                if (from[i].Kind != TokenKind.Word && from[i].Kind != TokenKind.Name) continue;
                 int a = i + 1 < from.Count && from[i + 1].Is("AS") ? i + 2 : i + 1;
-                bool hasAlias = a < from.Count && from[a].Kind == K.Word && !NotAlias.Any(w => from[a].Is(w));
+                bool hasAlias = a < from.Count && from[a].Kind == TokenKind.Word && !NotAlias.Any(w => from[a].Is(w));
                 string alias = hasAlias ? from[a].Text : from[i].Text;
                 if (string.Equals(alias, target, StringComparison.OrdinalIgnoreCase) || string.Equals(from[i].Text, target, StringComparison.OrdinalIgnoreCase))
                     return new[] { Quote(from[i].Text), Quote(alias) };
@@ -371,7 +371,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             return new[] { Quote(target), Quote(target) };
         }
 
-        private int Alter(List<Tok> st)
+        private int Alter(List<Token> st)
         {
             string table = Quote(st[2].Text);
             string column = Quote(st[4].Text);
@@ -390,19 +390,19 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         #region expressions
 
         /// <summary>Writes the tokens as SQLite's SQL: names quoted, T-SQL functions and string '+' replaced.</summary>
-        private string Emit(List<Tok> ts)
+        private string Emit(List<Token> ts)
         {
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < ts.Count; i++)
             {
-                Tok t = ts[i];
+                Token t = ts[i];
                 if (sb.Length > 0 && !t.Is(".") && !t.Is(",") && !ts[i - 1].Is(".")) sb.Append(' ');
                 bool call = i + 1 < ts.Count && ts[i + 1].Is("(");
                 string text = t.Text;
-                if (t.Kind == K.Name || (t.Kind == K.Word && t.Text.StartsWith("#"))) text = Quote(t.Text);
-                else if (t.Kind == K.Param) text = "@" + t.Text;
+                if (t.Kind == TokenKind.Name || (t.Kind == TokenKind.Word && t.Text.StartsWith("#"))) text = Quote(t.Text);
+                else if (t.Kind == TokenKind.Param) text = "@" + t.Text;
                 else if (t.Is("+") && (IsString(ts, i - 1, false) || IsString(ts, i + 1, true))) text = "||";
-                else if (t.Kind == K.Word && call)
+                else if (t.Kind == TokenKind.Word && call)
                 {
                     int close = Close(ts, i + 1);
                     switch (t.Text.ToUpperInvariant())
@@ -415,7 +415,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                             i = close;
                             break;
                         case "RIGHT":
-                            List<List<Tok>> args = SplitCommas(ts.GetRange(i + 2, close - i - 2));
+                            List<List<Token>> args = SplitCommas(ts.GetRange(i + 2, close - i - 2));
                             text = "substr(" + Emit(args[0]) + ", -(" + Emit(args[1]) + "))";
                             i = close;
                             break;
@@ -427,12 +427,12 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         }
 
         /// <summary>Whether the operand beside a '+' is text: a literal, a text parameter, a text function or a CAST to text.</summary>
-        private bool IsString(List<Tok> ts, int i, bool forward)
+        private bool IsString(List<Token> ts, int i, bool forward)
         {
             if (i < 0 || i >= ts.Count) return false;
-            Tok t = ts[i];
-            if (t.Kind == K.Str) return true;
-            if (t.Kind == K.Param) return values.TryGetValue(t.Text, out object v) && v is string;
+            Token t = ts[i];
+            if (t.Kind == TokenKind.Str) return true;
+            if (t.Kind == TokenKind.Param) return values.TryGetValue(t.Text, out object v) && v is string;
             int name = i;
             if (!forward && t.Is(")"))
             {
@@ -444,7 +444,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 }
                 name--;
             }
-            if (name < 0 || name + 1 >= ts.Count || ts[name].Kind != K.Word || !ts[name + 1].Is("(")) return false;
+            if (name < 0 || name + 1 >= ts.Count || ts[name].Kind != TokenKind.Word || !ts[name + 1].Is("(")) return false;
             if (StringFunctions.Any(f => ts[name].Is(f))) return true;
             if (!ts[name].Is("CAST")) return false;
             int close = Close(ts, name + 1);
@@ -463,7 +463,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             SqliteCommand cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Transaction = trans;
-            foreach (Tok p in Tokenize(sql).Where(t => bind && t.Kind == K.Param).GroupBy(t => t.Text).Select(g => g.First()))
+            foreach (Token p in Tokenize(sql).Where(t => bind && t.Kind == TokenKind.Param).GroupBy(t => t.Text).Select(g => g.First()))
             {
                 if (!values.TryGetValue(p.Text, out object v)) throw new InvalidOperationException("Must declare the scalar variable \"@" + p.Text + "\".");
                 cmd.Parameters.AddWithValue("@" + p.Text, v ?? DBNull.Value);
