@@ -450,8 +450,8 @@ namespace Torvoza.Fgs.DAL
                 // the same S1..Sn. fields is also the column list for the detail INSERTs below.
                 for (int i = 1; i <= maxSizeCount; i++)
                 {
-                    fields += string.Format(", S{0}", i.ToString());
-                    sColumnAmt += string.Format("+ ISNULL(S{0},0)", i.ToString());
+                    fields += string.Format(", S{0}", i);
+                    sColumnAmt += string.Format("+ ISNULL(S{0},0)", i);
                 }
                 // Quantity is rebuilt from the size columns so it always matches the detail rows.
                 // sColumnAmt becomes "0+ ISNULL(S1,0)+ ISNULL(S2,0)..." up to maxSizeCount. With
@@ -1464,8 +1464,7 @@ namespace Torvoza.Fgs.DAL
                     // option chooses what happens. One choice records differences in
                     // ShopTinCompare. The other overwrites the goods lines with the size-table
                     // lines.
-                    bool HasCustomerDiferenceMathod = CheckCustomerDiferenceMathod(db, conn, trans, shopTinID);
-                    if (HasCustomerDiferenceMathod)
+                    if (CheckCustomerDiferenceMathod(db, conn, trans, shopTinID))
                     {
 
                         if (Torvoza.Core.ConvertService.ConvertToBool(OptionsSetNet.GetOptionDataByName("ShopLoadInUpdateDifferenceWhenPost")))
@@ -1513,7 +1512,7 @@ namespace Torvoza.Fgs.DAL
             sb.Length = 0;
             for (int i = 1; i <= sizeCount; i++)
             {
-                sb.AppendFormat(", S{0}", i.ToString());
+                sb.AppendFormat(", S{0}", i);
             }
             string fields = sb.ToString();
             sb.Length = 0;
@@ -1775,7 +1774,7 @@ namespace Torvoza.Fgs.DAL
                 for (int i = 1; i <= maxSizeCount; i++)
                 {
                     sb.AppendFormat(", ISNULL(C.S{0},0) As S{0}",
-                        i.ToString());
+                        i);
                 }
                 string sizeColumns = sb.ToString();
                 //货主表临时表
@@ -2011,8 +2010,7 @@ namespace Torvoza.Fgs.DAL
             myDb.AddInParameter(cmd, "Goods_No", DbType.AnsiString, goods_no);
             myDb.AddInParameter(cmd, "ColorID", DbType.AnsiString, colorId);
             myDb.AddInParameter(cmd, "Long", DbType.AnsiString, slong);
-            int iRec = DataConvert.ToInt(myDb.ExecuteScalar(cmd));
-            return iRec > 0;
+            return DataConvert.ToInt(myDb.ExecuteScalar(cmd)) > 0;
         }
 
 
@@ -2036,8 +2034,7 @@ namespace Torvoza.Fgs.DAL
             DbCommand cmd = myDb.GetSqlStringCommand(sb.ToString());
             myDb.AddInParameter(cmd, "ShopTOutID", DbType.AnsiString, shopTOutId);
             myDb.AddInParameter(cmd, "Goods_No", DbType.AnsiString, goods_no);
-            int iRec = DataConvert.ToInt(myDb.ExecuteScalar(cmd));
-            return iRec > 0;
+            return DataConvert.ToInt(myDb.ExecuteScalar(cmd)) > 0;
         }
         #endregion
 
