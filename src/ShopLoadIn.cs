@@ -1444,7 +1444,7 @@ namespace Torvoza.Fgs.DAL
         {
             int rowsAffected = 0;
             int sizeCount = Generic.GetMaxSizeCount();
-            bool ExistsTable = Generic.ExistsTable("ShopTinCompare");
+            bool hasCompareTable = Generic.ExistsTable("ShopTinCompare");
 
             // A bill that is already posted, or missing, returns 0 and changes nothing. Posting
             // twice is therefore harmless.
@@ -1458,7 +1458,7 @@ namespace Torvoza.Fgs.DAL
             {
                 // Difference handling runs only when the ShopTinCompare table exists in the
                 // database.
-                if (ExistsTable)
+                if (hasCompareTable)
                 {
                     // When the receiving shop is 自营 or 专柜 and the sending shop is neither, an
                     // option chooses what happens. One choice records differences in
